@@ -107,7 +107,7 @@ namespace Phoenix.Frontend.Services
                     string user = fields[username].Trim(), pass = fields[password];
                     // One website field can list several sites; the row counts as the game's if
                     // any of them matches.
-                    string[] sites = fields[website].Split(new[] { ',', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    string[] sites = fields[website].Split(new[] { ',', '\r', '\n' }).Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
                     bool roblox = sites.Any(IsRoblox);
                     // The type column is optional; when present, only "login" rows are valid.
                     var valid = user.Length is > 0 and <= 256 && pass.Length is > 0 and <= 4096 && (type < 0 || fields[type].Trim().Equals("login", StringComparison.OrdinalIgnoreCase));
