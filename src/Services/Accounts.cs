@@ -70,8 +70,7 @@ namespace Phoenix.Frontend.Services
             parser.SetDelimiters(",");
             try
             {
-                string[]? rawHeaders = parser.ReadFields();
-                string[] headers = rawHeaders?.Select(Normalize).ToArray() ?? throw new InvalidOperationException("The CSV has no header.");
+                string[] headers = parser.ReadFields()?.Select(Normalize).ToArray() ?? throw new InvalidOperationException("The CSV has no header.");
                 int Find(string[] aliases)
                 {
                     var matches = headers.Select((name, index) => (name, index)).Where(x => aliases.Contains(x.name)).ToArray();
